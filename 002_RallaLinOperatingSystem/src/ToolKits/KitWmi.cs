@@ -351,7 +351,7 @@ namespace RallaLin.OperatingSystem.ToolKits
              */
             const uint Aes256WithDiff = 1;
             const uint EncryptNone = 0;
-            const ulong EncryptMax = ulong.MaxValue;
+            const uint EncryptMax = uint.MaxValue;
 
             try
             {

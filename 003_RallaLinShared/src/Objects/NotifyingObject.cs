@@ -4,6 +4,7 @@
  */
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.Runtime.CompilerServices;
 
 namespace RallaLin.Shared.Objects
 {
@@ -41,7 +42,7 @@ namespace RallaLin.Shared.Objects
         /// EqualityComparer&lt;T&gt;.Default, returns false and leaves the field untouched.
         /// Otherwise it assigns, notifies and returns true.
         /// </summary>
-        protected bool SetField<T>(ref T field, T value, string propertyName)
+        protected bool SetField<T>(ref T field, T value, [CallerMemberName] string propertyName = null)
         {
             if (!AlwaysNotify)
                 if (EqualityComparer<T>.Default.Equals(field, value)) return false;
