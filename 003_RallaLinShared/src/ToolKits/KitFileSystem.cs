@@ -21,11 +21,17 @@ namespace RallaLin.Shared.ToolKits
         }
 
         /// <summary>
-        /// The folder above the path; a trailing separator is ignored, so C:\A\B\ gives C:\A.
+        /// The folder above the path; a trailing separator is ignored, so C:\A\B\ gives C:\A. A
+        /// blank path or a root has no parent and gives an empty string.
         /// </summary>
         public static string GetParentFolder(string path)
         {
-            return Path.GetDirectoryName(path.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar));
+            if (string.IsNullOrWhiteSpace(path))
+            {
+                return string.Empty;
+            }
+
+            return Path.GetDirectoryName(path.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar)) ?? string.Empty;
         }
 
         public static long? GetFileSize(string path)
