@@ -132,16 +132,16 @@ namespace RallaLin.Tests
         }
 
         [Fact]
-        public void DownloadHelperDownloadsInItsThreeWays()
+        public async Task DownloadHelperDownloadsInItsThreeWays()
         {
             using (var server = new LocalHttpServer(c => { LocalHttpServer.Send(c, Body); return true; }))
             using (var folder = new TempFolder())
             {
                 string url = server.BaseUrl + "file.bin";
-                Assert.True(Task.Run(() => DownloadHelper.StartDownload(folder.Path, "sync.bin", url)).Result);
+                Assert.True(await Task.Run(() => DownloadHelper.StartDownload(folder.Path, "sync.bin", url)));
                 Assert.Equal(Body, File.ReadAllBytes(Path.Combine(folder.Path, "sync.bin")));
                 string unreachable = "http://127.0.0.1:" + LocalHttpServer.FreePort() + "/x";
-                Assert.False(Task.Run(() => DownloadHelper.StartDownload(folder.Path, "none.bin", unreachable)).Result);
+                Assert.False(await Task.Run(() => DownloadHelper.StartDownload(folder.Path, "none.bin", unreachable)));
 
                 var lines = new ConcurrentQueue<string>();
                 Action<string> onProgress = lines.Enqueue;
@@ -149,7 +149,7 @@ namespace RallaLin.Tests
                 try
                 {
                     string newFolder = Path.Combine(folder.Path, "new");
-                    Assert.True(Task.Run(() => DownloadHelper.StartDownloadAsync(newFolder, "async.bin", url)).Result);
+                    Assert.True(await Task.Run(() => DownloadHelper.StartDownloadAsync(newFolder, "async.bin", url)));
                     Assert.Equal(Body, File.ReadAllBytes(Path.Combine(newFolder, "async.bin")));
                 }
                 finally
