@@ -43,6 +43,19 @@ namespace RallaLin.Tests
             }
         }
 
+        /// <summary>
+        /// The machine hive in its default view, where the service keys live.
+        /// </summary>
+        public static object GetMachine(string keyPath, string name)
+        {
+            using (var key = Registry.LocalMachine.OpenSubKey(keyPath))
+            {
+                return key?.GetValue(name);
+            }
+        }
+
+        public static void DeleteMachineTree(string keyPath) => Registry.LocalMachine.DeleteSubKeyTree(keyPath, false);
+
         public static void DeleteTree(string keyPath)
         {
             using (var root = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32))
