@@ -19,6 +19,7 @@ namespace RallaLin.Shared.Objects
         private string? _caption;
         private DialogResult _result;
         private DialogResult _timerResult;
+        private volatile bool _timedOut;
 
         private const int WM_CLOSE = 16;
 
@@ -38,7 +39,9 @@ namespace RallaLin.Shared.Objects
             // Disposing the timer when Show returns keeps it from firing after the user has
             // already answered.
             using (_timeoutTimer) {
-                _result = MessageBox.Show(text, caption ?? string.Empty, buttons);
+                DialogResult shown = MessageBox.Show(text, caption ?? string.Empty, buttons);
+                // Closing the box reports a result of its own, which must not replace the timer's.
+                _result = _timedOut ? _timerResult : shown;
             }
         }
 
@@ -63,8 +66,10 @@ namespace RallaLin.Shared.Objects
             // Looks up the dialog by the class string and the caption passed to Show. If no window
             // is found, nothing is closed.
             IntPtr mbWnd = FindWindow("#32770", _caption);
-            if (mbWnd != IntPtr.Zero)
+            if (mbWnd != IntPtr.Zero) {
+                _timedOut = true;
                 SendMessage(mbWnd, WM_CLOSE, IntPtr.Zero, IntPtr.Zero);
+            }
             _timeoutTimer?.Dispose();
             _result = _timerResult;
         }
