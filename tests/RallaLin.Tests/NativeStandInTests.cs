@@ -90,21 +90,16 @@ namespace RallaLin.Tests
         }
 
         [Fact]
-        public void AutoClosingMessageBoxReturnsTheTimersResult()
+        public async Task AutoClosingMessageBoxReturnsTheTimersResult()
         {
             var watch = Stopwatch.StartNew();
-            Assert.Equal(DialogResult.Abort, AutoClosingMessageBox.Show("Closing by itself", "RallaLin auto close", 800, MessageBoxButtons.OK, DialogResult.Abort));
+            Assert.Equal(DialogResult.Abort, UiThread.Run(() => AutoClosingMessageBox.Show("Closing by itself", "RallaLin auto close", 800, MessageBoxButtons.OK, DialogResult.Abort)));
             Assert.InRange(watch.ElapsedMilliseconds, 700, 15000);
 
             watch.Restart();
-            Task<DialogResult> pending = AutoClosingMessageBox.ShowAsync("Closing later", "RallaLin auto close async", 800, MessageBoxButtons.YesNo, DialogResult.Ignore);
+            Task<DialogResult> pending = UiThread.Run(() => AutoClosingMessageBox.ShowAsync("Closing later", "RallaLin auto close async", 800, MessageBoxButtons.YesNo, DialogResult.Ignore));
             Assert.False(pending.IsCompleted);
-            // Mono's Windows Forms stops delivering to a box on another thread once the thread that
-            // showed the first box sits idle in the pool, as it would after an await here; a UI
-            // thread that keeps pumping, or this blocked one, does not have that problem.
-#pragma warning disable xUnit1031
-            Assert.Equal(DialogResult.Ignore, pending.Result);
-#pragma warning restore xUnit1031
+            Assert.Equal(DialogResult.Ignore, await pending);
             Assert.InRange(watch.ElapsedMilliseconds, 700, 15000);
         }
     }
