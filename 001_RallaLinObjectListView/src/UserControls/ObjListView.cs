@@ -366,13 +366,11 @@ namespace RallaLin.ObjectListView.UserControls {
                 }
             }
 
-            // Setup a default renderer to draw the filter matches
-            if (olv.DefaultRenderer == null)
-                olv.DefaultRenderer = new RallaLin.ObjectListView.Rendering.HighlightTextRenderer(filter);
+            // Setup a default renderer to draw the filter matches, anew for each filter so the
+            // highlights follow the current text.
+            olv.DefaultRenderer = new RallaLin.ObjectListView.Rendering.HighlightTextRenderer(filter);
 
-            // A null filter clears filtering. The highlight renderer above is created only while
-            // no default renderer is set, so it holds the filter from the first call that reached
-            // it.
+            // A null filter clears filtering.
             olv.AdditionalFilter = filter;
         }
 

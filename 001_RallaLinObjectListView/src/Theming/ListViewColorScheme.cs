@@ -1,0 +1,11 @@
+/*
+ * The palettes ModernListViewTheme can apply.
+ */
+namespace RallaLin.ObjectListView.Theming
+{
+    public enum ListViewColorScheme
+    {
+        Light,
+        Dark
+    }
+}
