@@ -10,6 +10,10 @@ namespace RallaLin.ObjectListView.Rendering
 {
     public class HighlightTextRenderer
     {
+        /// <summary>
+        /// Half transparent, so the text stays readable on light and dark rows alike.
+        /// </summary>
+        private static readonly Color HighlightBackColor = Color.FromArgb(110, 255, 190, 0);
         private const TextFormatFlags Flags = TextFormatFlags.NoPrefix | TextFormatFlags.NoPadding | TextFormatFlags.VerticalCenter | TextFormatFlags.SingleLine;
 
         public HighlightTextRenderer(TextMatchFilter filter)
@@ -19,10 +23,6 @@ namespace RallaLin.ObjectListView.Rendering
 
         public TextMatchFilter Filter { get; }
 
-        /// <summary>
-        /// Half transparent, so the text stays readable on light and dark rows alike.
-        /// </summary>
-        public Color HighlightBackColor { get; set; } = Color.FromArgb(110, 255, 190, 0);
 
         /// <summary>
         /// Draws the text left-aligned in the bounds, the matched stretches on the highlight.
