@@ -3,6 +3,7 @@ using System.Data;
 using System.Drawing;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Text;
 using System.Windows.Forms;
 using RallaLin.ObjectListView;
@@ -56,11 +57,13 @@ namespace RallaLin.Tests
                 table.Columns.Add("Stamp [System.DateTime:10]");
                 table.Columns.Add("Day [System.DateTime:4]");
                 table.Columns.Add("Active [System.Boolean:1]");
-                table.Rows.Add("A", "12.5", "2026-03-04 14:30", "2026-03-04 14:30", "true");
-                table.Rows.Add("B", "n/a", "", "2026-03-05", "");
+                table.Columns.Add("ImportHistoryId [System.Int32:4]");
+                table.Rows.Add("A", "12.5", "2026-03-04 14:30", "2026-03-04 14:30", "true", "7");
+                table.Rows.Add("B", "n/a", "", "2026-03-05", "", "8");
                 host.LoadTable(table, true);
 
-                Assert.Equal(new[] { "Name", "Amount", "Stamp", "Day", "Active" }, list.Columns.Cast<OLVColumn>().Select(c => c.Text));
+                Assert.Equal(new[] { "Name", "Amount", "Stamp", "Day", "Active", "ImportHistoryId" }, list.Columns.Cast<OLVColumn>().Select(c => c.Text));
+                Assert.False(list.GetColumn(5).IsVisible);
                 Assert.Equal(typeof(DateTime), list.GetColumn(2).DataType);
                 object[] rows = list.FilteredObjects.Cast<object>().ToArray();
                 Assert.Equal(new[] { "A", "12.5", "2026-03-04 14:30", "2026-03-04", "True" }, Enumerable.Range(0, 5).Select(i => list.GetColumn(i).GetStringValue(rows[0])));
@@ -125,8 +128,10 @@ namespace RallaLin.Tests
                 host.TxbFilter_TextChanged(string.Empty);
                 Assert.Equal(5, host.VisibleItemCount);
                 host.TxbFilter_TextChanged("elm");
+                Assert.NotEqual(0, HighlightedPixels(list, 0));
                 host.ClearFilter();
                 Assert.Equal(5, host.VisibleItemCount);
+                Assert.Equal(0, HighlightedPixels(list, 4));
 
                 host.TxbFilter_TextChanged("zzz");
                 Assert.Equal(0, host.VisibleItemCount);
@@ -257,6 +262,22 @@ namespace RallaLin.Tests
                 return new OLVExporter(auto, auto.FilteredObjects).ExportTo(OLVExporter.ExportFormat.CSV);
             });
             Assert.Equal("Text\r\n\"a\"\"b\"\r\n\"line\nbreak\"\r\n", view);
+        }
+
+        /// <summary>
+        /// Draws a row's Customer cell as the list does and counts the pixels on the highlight.
+        /// </summary>
+        private static int HighlightedPixels(FastDataListView list, int row)
+        {
+            using (var bitmap = new Bitmap(300, 20))
+            using (var g = Graphics.FromImage(bitmap))
+            {
+                g.Clear(Color.White);
+                ListViewItem item = list.Items[row];
+                var args = new DrawListViewSubItemEventArgs(g, new Rectangle(0, 0, 300, 20), item, item.SubItems[1], row, 1, list.Columns[1], ListViewItemStates.Default);
+                typeof(RallaLin.ObjectListView.ObjectListView).GetMethod("OnDrawSubItem", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(list, new object[] { args });
+                return Enumerable.Range(0, 300 * 20).Count(i => { Color c = bitmap.GetPixel(i % 300, i / 300); return c.R - c.B > 60; });
+            }
         }
 
         private static string[] Customers(FastDataListView list) =>

@@ -23,7 +23,6 @@ namespace RallaLin.ObjectListView.Rendering
 
         public TextMatchFilter Filter { get; }
 
-
         /// <summary>
         /// Draws the text left-aligned in the bounds, the matched stretches on the highlight.
         /// </summary>

@@ -113,7 +113,7 @@ namespace RallaLin.ObjectListView.UserControls {
                     ? this.PopulateColumnFromFieldName(field)
                     : this.PopulateColumn(field);
 
-                if (ShouldHideColumn(field.ColumnName)) {
+                if (ShouldHideColumn(column.Text)) {
                     column.IsVisible = false;
                 }
 
