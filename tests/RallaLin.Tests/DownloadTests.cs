@@ -75,8 +75,8 @@ namespace RallaLin.Tests
             }
         }
 
-        [Fact]
-        public void StopCancelsAndDeletesThePartialFile()
+        [Theory, InlineData(false), InlineData(true)]
+        public void StopCancelsAndDeletesThePartialFileUnlessAskedToKeepIt(bool keep)
         {
             using (var gate = new ManualResetEventSlim())
             using (var server = new LocalHttpServer(c => { LocalHttpServer.Send(c, Body, gate); return true; }))
@@ -89,19 +89,19 @@ namespace RallaLin.Tests
                 {
                     downloader.Start();
                     context.RunUntil(() => events.Contains("ProgressChanged"));
-                    downloader.Stop();
+                    if (keep) downloader.Stop(false); else downloader.Stop();
                     Assert.False(downloader.CanStop);
                     gate.Set();
                     // IsBusy turns false at Stop already; the worker is done when Stopped arrives.
                     context.RunUntil(() => events.Contains("Stopped"));
                 });
 
-                Assert.Contains("DeletingFilesAfterCancel", events);
+                Assert.Equal(!keep, events.Contains("DeletingFilesAfterCancel"));
                 Assert.Contains("Canceled", events);
                 Assert.DoesNotContain("Completed", events);
                 Assert.DoesNotContain("FileDownloadSucceeded", events);
                 Assert.True(downloader.HasBeenCanceled);
-                Assert.False(File.Exists(Path.Combine(folder.Path, "file.bin")));
+                Assert.Equal(keep, File.Exists(Path.Combine(folder.Path, "file.bin")));
             }
         }
 

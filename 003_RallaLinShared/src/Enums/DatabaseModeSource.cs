@@ -1,6 +1,5 @@
 /*
- * Where a resolved database engine came from. No caller names a member yet, so only the default
- * value exists.
+ * Where a resolved database engine came from.
  */
 namespace RallaLin.Shared.Enums
 {

@@ -510,8 +510,8 @@ namespace RallaLin.Shared.Objects
         /// <summary>
         /// Runs on a pool thread. It checks the URL with one request, optionally sizes it with a
         /// second, downloads with a third, and deletes the local file when the run ended through a
-        /// stop request. No result or cancel flag is set on the event args; completion is judged
-        /// from HasBeenCanceled instead.
+        /// stop request, unless DeleteCompletedFilesAfterCancel is off. No result or cancel flag is
+        /// set on the event args; completion is judged from HasBeenCanceled instead.
         /// </summary>
         private void bgwDownloader_DoWork(object sender, DoWorkEventArgs e)
         {
@@ -526,8 +526,8 @@ namespace RallaLin.Shared.Objects
             DownloadFile();
 
             // CancellationPending remains true after the loop exits early on Stop, so this branch
-            // runs only for stopped downloads.
-            if (_bgwDownloader.CancellationPending) {
+            // runs only for stopped downloads; Stop(false) keeps the file.
+            if (_bgwDownloader.CancellationPending && DeleteCompletedFilesAfterCancel) {
                 FireEventFromBgw(Event.DeletingFilesAfterCancel);
                 CleanUpFiles();
             }
