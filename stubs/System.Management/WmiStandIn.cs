@@ -108,7 +108,7 @@ namespace System.Management
         public void Dispose() { }
     }
 
-    public class ManagementObjectCollection : IEnumerable<ManagementBaseObject>
+    public class ManagementObjectCollection : IEnumerable<ManagementBaseObject>, IDisposable
     {
         private readonly List<ManagementObject> _items;
 
@@ -117,6 +117,8 @@ namespace System.Management
         public IEnumerator<ManagementBaseObject> GetEnumerator() => _items.Cast<ManagementBaseObject>().GetEnumerator();
 
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+
+        public void Dispose() { }
     }
 
     public class ManagementObjectSearcher : IDisposable

@@ -120,7 +120,7 @@ string DriverProviderName = Intel Corporation
             File.WriteAllText(volumes, string.Join("\n", new[]
             {
                 Volume("C:", 1, 2), Volume("D:", uint.MaxValue, 0), Volume("E:", 0, 2), Volume("F:", 1, 1),
-                Volume("G:", 1, 0), Volume("H:", 4, 1), Volume("I:", 1, 7)
+                Volume("G:", 1, 0), Volume("H:", 7, 1), Volume("I:", 1, 7)
             }));
             Environment.SetEnvironmentVariable(WmiRepositoryFixture.Setting, volumes);
             try
@@ -131,7 +131,8 @@ string DriverProviderName = Intel Corporation
                 Assert.Equal("N", KitWmi.GetEncryption("E:"));
                 Assert.Equal("U", KitWmi.GetEncryption("F:"));
                 Assert.Equal("N", KitWmi.GetEncryption("G:"));
-                Assert.Equal("N/A", KitWmi.GetEncryption("H:"));
+                // XTS-AES 256, like every encrypting method, is judged by its protection status.
+                Assert.Equal("U", KitWmi.GetEncryption("H:"));
                 Assert.Equal("N/A", KitWmi.GetEncryption("I:"));
                 Assert.Equal("N/A", KitWmi.GetEncryption("Z:"));
                 Assert.Equal(TextValues.NotFoundWmi, KitWmi.GetEncryption("x"));

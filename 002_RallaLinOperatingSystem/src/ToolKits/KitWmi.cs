@@ -335,7 +335,7 @@ namespace RallaLin.OperatingSystem.ToolKits
         /// <summary>
         /// Returns a one-letter status for the volume whose drive letter begins dl: N for no
         /// encryption or unprotected, U for unlocked, L for locked. It returns NotFoundWmi on any
-        /// exception, and N/A when no volume matches or its method and status fall outside the
+        /// exception, and N/A when no volume matches or its protection status falls outside the
         /// handled cases.
         /// </summary>
         public static string GetEncryption(string dl)
@@ -349,7 +349,7 @@ namespace RallaLin.OperatingSystem.ToolKits
             /* 
              * Reference Ids (e_encrmethid)
              */
-            const uint Aes256WithDiff = 1;
+            const uint Aes128WithDiff = 1;
             const uint EncryptNone = 0;
             const uint EncryptMax = uint.MaxValue;
 
@@ -368,16 +368,17 @@ namespace RallaLin.OperatingSystem.ToolKits
                     foreach (var m in mS.Get())
                     {
                         // Protection status is fetched before the method is checked, although it
-                        // is read only when the method equals Aes256WithDiff.
+                        // is read only for an encrypting method.
                         var oClass = ((ManagementObject)m).InvokeMethod("GetProtectionStatus", null, null);
                         var em = (uint)((ManagementObject)m).InvokeMethod("GetEncryptionMethod", null, null)["EncryptionMethod"];
 
                         if (em == EncryptNone) return "N";
                         if (em == EncryptMax) return "O";
-                        // Only method value 1 reaches the protection-status switch. Any other
-                        // value, or a status outside 0 to 2, falls through to the next matching
-                        // volume and finally to N/A.
-                        if (em == Aes256WithDiff)
+                        // Every method from Aes128WithDiff upward (AES with or without diffuser,
+                        // hardware, XTS-AES) reaches the protection-status switch. A status
+                        // outside 0 to 2 falls through to the next matching volume and finally
+                        // to N/A.
+                        if (em >= Aes128WithDiff)
                         {
                             var protectKey = (uint)oClass["ProtectionStatus"];
 
@@ -543,10 +544,13 @@ namespace RallaLin.OperatingSystem.ToolKits
                         // the WQL literal. A null id throws on Replace and leaves provider as
                         // Unknown. If several drivers match, the last one's provider is kept, and
                         // a null provider name throws and resets it to Unknown.
-                        var searchDriver = new ManagementObjectSearcher("select * from Win32_PnPSignedDriver WHERE DeviceID=\"" + pnp.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"");
-                        foreach (var drv in searchDriver.Get().Cast<ManagementObject>())
+                        using (var searchDriver = new ManagementObjectSearcher("select * from Win32_PnPSignedDriver WHERE DeviceID=\"" + pnp.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\""))
+                        using (var drivers = searchDriver.Get())
                         {
-                            provider = drv["DriverProviderName"].ToString();
+                            foreach (var drv in drivers.Cast<ManagementObject>())
+                            {
+                                provider = drv["DriverProviderName"].ToString();
+                            }
                         }
                     }
                     catch
