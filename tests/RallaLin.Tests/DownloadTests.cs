@@ -122,6 +122,41 @@ namespace RallaLin.Tests
         }
 
         [Fact]
+        public void AResponseWithoutALengthIsReadToItsEndAndACutOneFails()
+        {
+            using (var server = new LocalHttpServer(c =>
+            {
+                if (c.Request.Url.AbsolutePath == "/chunked.bin")
+                {
+                    c.Response.SendChunked = true;
+                    c.Response.OutputStream.Write(Body, 0, Body.Length);
+                    return true;
+                }
+                // Announces the whole body, sends part of it and drops the connection.
+                c.Response.ContentLength64 = Body.Length;
+                c.Response.OutputStream.Write(Body, 0, 20000);
+                c.Response.OutputStream.Flush();
+                c.Response.Abort();
+                return true;
+            }))
+            using (var folder = new TempFolder())
+            using (var chunked = new FileDownloader(server.BaseUrl + "chunked.bin", "chunked.bin", folder.Path, false))
+            using (var cut = new FileDownloader(server.BaseUrl + "cut.bin", "cut.bin", folder.Path, false))
+            {
+                var chunkedEvents = Record(chunked);
+                RunOnOrderedContext(chunked.Start, () => !chunked.IsBusy);
+                Assert.Contains("FileDownloadSucceeded", chunkedEvents);
+                Assert.Equal(Body, File.ReadAllBytes(Path.Combine(folder.Path, "chunked.bin")));
+
+                var cutEvents = Record(cut);
+                RunOnOrderedContext(cut.Start, () => !cut.IsBusy);
+                Assert.False(cut.IsBusy);
+                Assert.Contains("FileDownloadFailed", cutEvents);
+                Assert.DoesNotContain("FileDownloadSucceeded", cutEvents);
+            }
+        }
+
+        [Fact]
         public void SizesFormatInBinaryAndDecimalSteps()
         {
             Assert.Equal(1.5.ToString() + "KiB", FileDownloader.FormatSizeBinary(1536));
@@ -142,6 +177,7 @@ namespace RallaLin.Tests
                 Assert.Equal(Body, File.ReadAllBytes(Path.Combine(folder.Path, "sync.bin")));
                 string unreachable = "http://127.0.0.1:" + LocalHttpServer.FreePort() + "/x";
                 Assert.False(await Task.Run(() => DownloadHelper.StartDownload(folder.Path, "none.bin", unreachable)));
+                Assert.False(await Task.Run(() => DownloadHelper.StartDownload(Path.Combine(folder.Path, "missing"), "sync.bin", url)));
 
                 var lines = new ConcurrentQueue<string>();
                 Action<string> onProgress = lines.Enqueue;

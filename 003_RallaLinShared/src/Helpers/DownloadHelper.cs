@@ -134,8 +134,17 @@ namespace RallaLin.Shared.Helpers
 				var proxy = WebRequest.DefaultWebProxy;
 				proxy.Credentials = CredentialCache.DefaultCredentials;
 				client.Proxy = proxy;
-				// Unlike in the other methods, errors here are not caught and reach the caller.
-				client.DownloadFile(url, file);
+				// Unlike in the other methods, errors here reach the caller, after the temp file
+				// that the caller would never learn of is deleted.
+				try
+				{
+					client.DownloadFile(url, file);
+				}
+				catch
+				{
+					File.Delete(file);
+					throw;
+				}
 			}
 
 			return file;

@@ -622,9 +622,10 @@ namespace RallaLin.Shared.Objects
                 if (exception == null) {
                     _mCurrentFileProgress = 0;
 
-                    // Ends once the byte count reaches the announced ContentLength or a stop is
-                    // requested. The check happens only between reads.
-                    while (_mCurrentFileProgress < responseLength && !_bgwDownloader.CancellationPending) {
+                    // Ends once the byte count reaches the announced ContentLength, or the
+                    // response ends when no length was announced (-1), or a stop is requested.
+                    // The check happens only between reads.
+                    while ((responseLength < 0 || _mCurrentFileProgress < responseLength) && !_bgwDownloader.CancellationPending) {
                         // Blocks the worker thread while paused. Stop clears the pause flag so
                         // this wait ends.
                         while (IsPaused) {
@@ -638,6 +639,14 @@ namespace RallaLin.Shared.Objects
                             // Read may return fewer bytes than PackageSize, so only currentRead
                             // bytes are counted and written.
                             int currentRead = streamResponse.Read(buffer, 0, PackageSize);
+                            // 0 means the response has ended: the whole file when no length was
+                            // announced, otherwise a connection closed early, which fails the run.
+                            if (currentRead == 0) {
+                                if (responseLength < 0) {
+                                    break;
+                                }
+                                throw new IOException("The connection closed after " + _mCurrentFileProgress + " of " + responseLength + " bytes.");
+                            }
 
                             _mCurrentFileProgress += currentRead;
                             _mTotalProgress += currentRead;
@@ -705,6 +714,11 @@ namespace RallaLin.Shared.Objects
             // _mCanceled, call CancelAsync and report every run as canceled.
             _mPaused = false;
             _mBusy = false;
+
+            // An exception that escaped the worker, such as a missing target folder or a failed
+            // size request, is reported like every other failure.
+            if (e.Error != null && FileDownloadFailed != null)
+                FileDownloadFailed(this, e.Error);
 
             // True only if Stop was called during this run, since Start reset it to false.
             if (HasBeenCanceled) {
