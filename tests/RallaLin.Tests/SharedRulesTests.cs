@@ -99,6 +99,11 @@ namespace RallaLin.Tests
                 Assert.Null(none);
                 Pdb1PasswordFileCrypto.DecryptFile(encrypted, decrypted, "pw");
                 Assert.Equal("héllo PDB1", File.ReadAllText(decrypted));
+                byte[] binary = Enumerable.Range(0, 256).Select(i => (byte)i).ToArray();
+                File.WriteAllBytes(plain, binary);
+                Pdb1PasswordFileCrypto.EncryptFile(plain, encrypted, "pw");
+                Pdb1PasswordFileCrypto.DecryptFile(encrypted, decrypted, "pw");
+                Assert.Equal(binary, File.ReadAllBytes(decrypted));
 
                 Assert.False(Pdb1PasswordFileCrypto.LooksLikePdb1File(File.ReadAllBytes(plain)));
                 Assert.Throws<InvalidDataException>(() => Pdb1PasswordFileCrypto.DecryptFile(plain, decrypted, "pw"));

@@ -1,7 +1,7 @@
 /*
  * Encrypts files into, and decrypts them from, a password-protected PDB1 layout. EncryptFile
  * writes the header and streams the ciphertext. TryDecrypt parses the header from a byte array and
- * decrypts in memory, and TryDecryptUtf8 and DecryptFile add text decoding and file output on top.
+ * decrypts in memory; TryDecryptUtf8 adds text decoding and DecryptFile file output on top.
  * Both directions call DeriveKey with the salt stored in the file, so the password, salt size and
  * iteration count must match on both sides.
  */
@@ -198,15 +198,15 @@ namespace RallaLin.Shared.Helpers
 
 		public static void DecryptFile(string inputPath, string outputPath, string password)
 		{
-			// The whole input is read into memory and must decrypt to text; a failure throws here
-			// instead of returning false.
-			if (!TryDecryptUtf8(File.ReadAllBytes(inputPath), password, out string text))
+			// The whole input is read into memory and decrypted; a failure throws here instead of
+			// returning false.
+			if (!TryDecrypt(File.ReadAllBytes(inputPath), password, out byte[] plaintext))
 			{
 				throw new InvalidDataException("Decrypt failed (wrong password or not a PDB1 file).");
 			}
 
-			// Written as UTF-8 without a byte-order mark.
-			File.WriteAllText(outputPath, text, new UTF8Encoding(encoderShouldEmitUTF8Identifier: false));
+			// Written byte for byte, so binary files come back exactly as EncryptFile read them.
+			File.WriteAllBytes(outputPath, plaintext);
 		}
 
 		private static byte[] DeriveKey(string password, byte[] salt)
