@@ -69,10 +69,13 @@ namespace RallaLin.Tests
         {
             var ticks = new List<long>();
             var watch = Stopwatch.StartNew();
+            // A zero span makes no timer: it never ticks, and stopping or starting it does nothing.
+            var none = new InactivityTimer(0);
+            none.TimeOutReached += (s, e) => ticks.Add(-1);
+            none.StopTimer();
+            none.StartTimer();
             var thread = new Thread(() =>
             {
-                var none = new InactivityTimer(0);
-                none.TimeOutReached += (s, e) => ticks.Add(-1);
                 var timer = new InactivityTimer(1);
                 timer.TimeOutReached += (s, e) =>
                 {

@@ -280,6 +280,12 @@ namespace RallaLin.Tests
                 File.Delete(tempPath);
             }
 
+            // A failed extraction leaves no file that a later call would hand back as extracted.
+            // (Mono lacks the WPF assembly the error log names, so there the call throws.)
+            string missingName = "RallaLinTests-" + Guid.NewGuid().ToString("N") + ".txt";
+            Record.Exception(() => KitResources.ExtractResourceToTempFile(typeof(RegistryHelpersTests), "missing.txt", missingName));
+            Assert.False(File.Exists(Path.Combine(Path.GetTempPath(), missingName)));
+
             Assert.Equal("Embedded sample\nsecond line\n", KitResources.GetEmbeddedResourceText(typeof(RegistryHelpersTests), name));
             Assert.Equal("Embedded sample\nsecond line\n", KitResources.GetResourceTextFileFromAlternateAssembly(typeof(RegistryHelpersTests), name));
             Assert.Throws<InvalidOperationException>(() => KitResources.GetEmbeddedResourceText(typeof(RegistryHelpersTests), "missing.txt"));

@@ -17,6 +17,8 @@ namespace RallaLin.Shared.Objects
 
         public void PreProcessInput(object sender, PreProcessInputEventArgs e)
         {
+            if (_idleTimer == null)
+                return;
             // Disabling and re-enabling restarts the interval from zero.
             _idleTimer.IsEnabled = false;
             _idleTimer.IsEnabled = true;
@@ -25,7 +27,7 @@ namespace RallaLin.Shared.Objects
         public InactivityTimer(int inactivitySpanSeconds)
         {
             // A zero or negative span creates no timer, so the start, stop and input members then
-            // have no timer to act on.
+            // do nothing.
             if (inactivitySpanSeconds <= 0)
                 return;
 
@@ -42,11 +44,11 @@ namespace RallaLin.Shared.Objects
 
         public void StopTimer()
         {
-            _idleTimer.Stop();
+            _idleTimer?.Stop();
         }
         public void StartTimer()
         {
-            _idleTimer.Start();
+            _idleTimer?.Start();
         }
 
         private void Idle_Tick(object? sender, EventArgs e)

@@ -157,6 +157,12 @@ namespace RallaLin.Shared.ToolKits
             }
             catch (Exception ex)
             {
+                // Only this call can have created the file, as an existing one returned above; an
+                // empty or partial copy left behind would be returned as extracted next time.
+                if (File.Exists(fullPath))
+                {
+                    File.Delete(fullPath);
+                }
                 LoggingHelper.LogMessage(LogLevel.Error, "Error extracting resource" + $"\r\nResource: {resourceName}", ex);
                 return null;
             }
