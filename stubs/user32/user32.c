@@ -3,7 +3,8 @@
  * libuser32.so (with Xlib) beside the assemblies so Mono's DllImport("user32.dll") finds it.
  *  - FindWindow returns the X window, searched from the root of $DISPLAY, whose name (WM_NAME or
  *    _NET_WM_NAME) is the caption. The class argument is ignored, so a null caption, which on
- *    Windows matches any window of the class, finds nothing here rather than an unrelated window.
+ *    Windows matches any window of the class, finds nothing here rather than an unrelated window;
+ *    nor does an empty one, which would match the toolkit's unnamed windows of every class.
  *  - SendMessage with WM_CLOSE asks that window to close by sending it WM_DELETE_WINDOW, which
  *    Mono's Windows Forms turns into WM_CLOSE. Other messages do nothing; both return 0.
  */
@@ -55,7 +56,7 @@ intptr_t FindWindow(const char *className, const char *windowName)
     Window found;
 
     (void)className;
-    if (windowName == NULL || (display = XOpenDisplay(NULL)) == NULL) return 0;
+    if (windowName == NULL || *windowName == '\0' || (display = XOpenDisplay(NULL)) == NULL) return 0;
     found = find_named(display, DefaultRootWindow(display), windowName);
     XCloseDisplay(display);
     return (intptr_t)found;

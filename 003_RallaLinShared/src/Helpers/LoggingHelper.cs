@@ -559,9 +559,9 @@ namespace RallaLin.Shared.Helpers
                 // Application.Current must exist.
                 System.Windows.Application.Current.Dispatcher.Invoke(() =>
                 {
-                    // The auto-closing box is used only when both moduleNumber and errorNumber are
-                    // non-blank, and timeOut is passed only in this branch.
-                    if (!string.IsNullOrWhiteSpace(errorNumber) && !string.IsNullOrWhiteSpace(moduleNumber))
+                    // A positive timeOut, as ShowAutoCloseMessage passes, selects the auto-closing
+                    // box; otherwise the informative box shows the module and error numbers.
+                    if (timeOut > 0)
                     {
                         AutoClosingMessageBox.Show(messageToShow, caption, timeOut, System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.DialogResult.None);
                     }

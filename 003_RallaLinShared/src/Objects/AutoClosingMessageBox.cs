@@ -30,7 +30,9 @@ namespace RallaLin.Shared.Objects
 
         private AutoClosingMessageBox(string text, string? caption, int timeout, MessageBoxButtons buttons = MessageBoxButtons.OK, DialogResult timerResult = DialogResult.None)
         {
-            _caption = caption;
+            // The box is shown with an empty caption for null, and FindWindow must look for that
+            // one, since a null name would match any dialog.
+            _caption = caption ?? string.Empty;
             // Fires once after timeout milliseconds; a period of Timeout.Infinite prevents
             // repeats.
             _timeoutTimer = new System.Threading.Timer(OnTimerElapsed, null, timeout, Timeout.Infinite);
