@@ -78,10 +78,10 @@ namespace RallaLin.Shared.Extensions
                     for (int i = 0; i < ic.Items.Count; i++)
                     {
                         object item = ic.Items[i];
-                        // Stop at the first item that is not of the request child type
+                        // Skip items that are not of the request child type
                         if (!(item is T))
                         {
-                            break;
+                            continue;
                         }
 
                         if (!string.IsNullOrEmpty(childName))

@@ -74,6 +74,12 @@ namespace RallaLin.Shared.Objects
 
         public void Clear()
         {
+            // Former items stop notifying this collection, as in Remove.
+            foreach (T2 item in ObservableItems) {
+                if (item is NotifyingObject no) {
+                    no.PropertyChanged -= ListCollection_PropertyChanged;
+                }
+            }
             ObservableItems.Clear();
             IndexedItems.Clear();
             // Empties the binding list explicitly, because the change handler does not remove
@@ -92,6 +98,9 @@ namespace RallaLin.Shared.Objects
             }
             if (ObservableItems.Contains(item)) {
                 ObservableItems.Remove(item);
+                if (item is NotifyingObject no) {
+                    no.PropertyChanged -= ListCollection_PropertyChanged;
+                }
             }
         }
 

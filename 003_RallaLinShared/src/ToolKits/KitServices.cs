@@ -67,17 +67,19 @@ namespace RallaLin.Shared.ToolKits
 			}
 			try
 			{
-				var sc = new ServiceProcess.ServiceController(serviceName);
-				// Only Running counts as already started. A service that is Paused, StartPending
-				// or StopPending goes on to Start, and if the controller refuses, the catch
-				// returns ErrorStarting.
-				if (sc.Status == ServiceProcess.ServiceControllerStatus.Running)
-					return ServiceStatus.ServiceNotStopped;
-				sc.Start();
-				// If the service is not Running after 30 seconds, WaitForStatus throws a timeout
-				// exception, which is also reported as ErrorStarting.
-				sc.WaitForStatus(ServiceProcess.ServiceControllerStatus.Running, new TimeSpan(0, 0, 0, 30));
-				return ServiceStatus.ServiceStarted;
+				using (var sc = new ServiceProcess.ServiceController(serviceName))
+				{
+					// Only Running counts as already started. A service that is Paused,
+					// StartPending or StopPending goes on to Start, and if the controller refuses,
+					// the catch returns ErrorStarting.
+					if (sc.Status == ServiceProcess.ServiceControllerStatus.Running)
+						return ServiceStatus.ServiceNotStopped;
+					sc.Start();
+					// If the service is not Running after 30 seconds, WaitForStatus throws a
+					// timeout exception, which is also reported as ErrorStarting.
+					sc.WaitForStatus(ServiceProcess.ServiceControllerStatus.Running, new TimeSpan(0, 0, 0, 30));
+					return ServiceStatus.ServiceStarted;
+				}
 			}
 			catch (Exception ex)
 			{
@@ -114,16 +116,18 @@ namespace RallaLin.Shared.ToolKits
 			}
 			try
 			{
-				var sc = new ServiceProcess.ServiceController(serviceName);
-				// Any state other than Running, including Paused or StartPending, is reported as
-				// ServiceNotRunning and no stop is attempted.
-				if (sc.Status != ServiceProcess.ServiceControllerStatus.Running)
-					return ServiceStatus.ServiceNotRunning;
-				sc.Stop();
-				// As with starting, a service that has not reached Stopped within 30 seconds ends
-				// in the catch as ErrorStopping.
-				sc.WaitForStatus(ServiceProcess.ServiceControllerStatus.Stopped, new TimeSpan(0, 0, 0, 30));
-				return ServiceStatus.ServiceStopped;
+				using (var sc = new ServiceProcess.ServiceController(serviceName))
+				{
+					// Any state other than Running, including Paused or StartPending, is reported
+					// as ServiceNotRunning and no stop is attempted.
+					if (sc.Status != ServiceProcess.ServiceControllerStatus.Running)
+						return ServiceStatus.ServiceNotRunning;
+					sc.Stop();
+					// As with starting, a service that has not reached Stopped within 30 seconds
+					// ends in the catch as ErrorStopping.
+					sc.WaitForStatus(ServiceProcess.ServiceControllerStatus.Stopped, new TimeSpan(0, 0, 0, 30));
+					return ServiceStatus.ServiceStopped;
+				}
 			}
 			catch (Exception ex)
 			{
