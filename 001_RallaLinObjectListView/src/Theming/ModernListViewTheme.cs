@@ -29,10 +29,16 @@ namespace RallaLin.ObjectListView.Theming
         /// </summary>
         private static readonly List<WeakReference> _appliedViews = new List<WeakReference>();
         /// <summary>
-        /// Hash codes of views that already carry the fit handlers, so repeated Apply calls do not
-        /// stack duplicate subscriptions.
+        /// Views that already carry the fit handlers, so repeated Apply calls do not stack
+        /// duplicate subscriptions. Entries go with their views.
         /// </summary>
-        private static readonly HashSet<int> _fillHandlersAttached = new HashSet<int>();
+        private static readonly System.Runtime.CompilerServices.ConditionalWeakTable<ObjectListView, object> _fillHandlersAttached = new System.Runtime.CompilerServices.ConditionalWeakTable<ObjectListView, object>();
+        /// <summary>
+        /// One set of fonts serves every view and every refresh, so none is left undisposed.
+        /// </summary>
+        private static readonly Font NormalFont = new Font("Segoe UI", 9F, FontStyle.Regular);
+        private static readonly Font HeaderFont = new Font("Segoe UI", 9F, FontStyle.Bold);
+        private static readonly Font EmptyListFont = new Font("Segoe UI", 10F, FontStyle.Italic);
         private static ListViewPalette _active = ListViewPaletteValues.Light;
         /// <summary>
         /// Set only while EnsureLastColumnFillsFreeSpace runs, because its own Width assignments
@@ -210,11 +216,11 @@ namespace RallaLin.ObjectListView.Theming
 
         private static void AttachFreeSpaceFillHandler(ObjectListView listView)
         {
-            int key = listView.GetHashCode();
-            if (!_fillHandlersAttached.Add(key))
+            if (_fillHandlersAttached.TryGetValue(listView, out _))
             {
                 return;
             }
+            _fillHandlersAttached.Add(listView, null);
 
             listView.CanUseApplicationIdle = false;
 
@@ -311,13 +317,12 @@ namespace RallaLin.ObjectListView.Theming
         }
 
         /// <summary>
-        /// New Font objects are made on every call, so each refresh swaps in fresh fonts rather
-        /// than reusing the previous ones.
+        /// Every call assigns the same shared fonts, so refreshes create no new Font objects.
         /// </summary>
         private static void ApplyPalette(ObjectListView listView, ListViewPalette palette)
         {
-            Font normalFont = new Font("Segoe UI", 9F, FontStyle.Regular);
-            Font headerFont = new Font("Segoe UI", 9F, FontStyle.Bold);
+            Font normalFont = NormalFont;
+            Font headerFont = HeaderFont;
 
             listView.BorderStyle = BorderStyle.None;
             listView.GridLines = false;
@@ -349,7 +354,7 @@ namespace RallaLin.ObjectListView.Theming
             };
             listView.HeaderMinimumHeight = 28;
             listView.TintSortColumn = true;
-            listView.EmptyListMsgFont = new Font("Segoe UI", 10F, FontStyle.Italic);
+            listView.EmptyListMsgFont = EmptyListFont;
 
             // The dark flag comes from CurrentScheme rather than from the palette argument, so it
             // always follows the last scheme set.

@@ -57,22 +57,28 @@ namespace RallaLin.ObjectListView.UserControls {
         /// </summary>
         public void LoadTable(System.Data.DataTable dataView, bool getDataTypeFromColumnName = false) {
             OlvItems.BeginUpdate();
-            // The reset comes before column generation so the new columns are added to a cleared
-            // control rather than after the previous table's columns.
-            OlvItems.Reset();
-            if (dataView != null) {
-                GenerateColumns(dataView.Columns, getDataTypeFromColumnName);
-            }
+            // EndUpdate runs even when column generation throws on a header it cannot read, so
+            // the list goes on redrawing.
+            try {
+                // The reset comes before column generation so the new columns are added to a
+                // cleared control rather than after the previous table's columns.
+                OlvItems.Reset();
+                if (dataView != null) {
+                    GenerateColumns(dataView.Columns, getDataTypeFromColumnName);
+                }
 
-            // The designer turns AutoGenerateColumns off, so the columns built above must exist
-            // before binding. Sizing runs afterwards so content widths are measured against the
-            // loaded rows.
-            OlvItems.DataSource = dataView;
-            if (dataView != null)
-            {
-                AutosizeColumns();
+                // The designer turns AutoGenerateColumns off, so the columns built above must
+                // exist before binding. Sizing runs afterwards so content widths are measured
+                // against the loaded rows.
+                OlvItems.DataSource = dataView;
+                if (dataView != null)
+                {
+                    AutosizeColumns();
+                }
             }
-            OlvItems.EndUpdate();
+            finally {
+                OlvItems.EndUpdate();
+            }
             RaiseSelectionChanged();
         }
 
