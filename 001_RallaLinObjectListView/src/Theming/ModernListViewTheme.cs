@@ -14,6 +14,7 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using System.Windows.Forms;
 
 namespace RallaLin.ObjectListView.Theming
@@ -32,7 +33,7 @@ namespace RallaLin.ObjectListView.Theming
         /// Views that already carry the fit handlers, so repeated Apply calls do not stack
         /// duplicate subscriptions. Entries go with their views.
         /// </summary>
-        private static readonly System.Runtime.CompilerServices.ConditionalWeakTable<ObjectListView, object> _fillHandlersAttached = new System.Runtime.CompilerServices.ConditionalWeakTable<ObjectListView, object>();
+        private static readonly ConditionalWeakTable<ObjectListView, object> _fillHandlersAttached = new ConditionalWeakTable<ObjectListView, object>();
         /// <summary>
         /// One set of fonts serves every view and every refresh, so none is left undisposed.
         /// </summary>
@@ -321,9 +322,6 @@ namespace RallaLin.ObjectListView.Theming
         /// </summary>
         private static void ApplyPalette(ObjectListView listView, ListViewPalette palette)
         {
-            Font normalFont = NormalFont;
-            Font headerFont = HeaderFont;
-
             listView.BorderStyle = BorderStyle.None;
             listView.GridLines = false;
             listView.FullRowSelect = true;
@@ -333,7 +331,7 @@ namespace RallaLin.ObjectListView.Theming
 
             listView.BackColor = palette.Surface;
             listView.ForeColor = palette.TextPrimary;
-            listView.Font = normalFont;
+            listView.Font = NormalFont;
             listView.SelectedBackColor = palette.AccentSelection;
             listView.SelectedForeColor = palette.TextPrimary;
             // An unfocused selection uses the alternate-row color, which keeps it visible but
@@ -348,9 +346,9 @@ namespace RallaLin.ObjectListView.Theming
 
             listView.HeaderFormatStyle = new HeaderFormatStyle
             {
-                Normal = { BackColor = palette.HeaderBg, ForeColor = palette.HeaderText, Font = headerFont },
-                Hot = { BackColor = palette.HeaderHotBg, ForeColor = palette.HeaderText, Font = headerFont },
-                Pressed = { BackColor = palette.AccentSelection, ForeColor = palette.HeaderText, Font = headerFont }
+                Normal = { BackColor = palette.HeaderBg, ForeColor = palette.HeaderText, Font = HeaderFont },
+                Hot = { BackColor = palette.HeaderHotBg, ForeColor = palette.HeaderText, Font = HeaderFont },
+                Pressed = { BackColor = palette.AccentSelection, ForeColor = palette.HeaderText, Font = HeaderFont }
             };
             listView.HeaderMinimumHeight = 28;
             listView.TintSortColumn = true;
