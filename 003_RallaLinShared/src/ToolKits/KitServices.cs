@@ -281,13 +281,15 @@ namespace RallaLin.Shared.ToolKits
 			// SC.EXE expects each option as "name= value" with a space after the equals sign, and
 			// an empty dependOnService leaves the depend= option out. The output is only read, not
 			// inspected, so the method reports no result for the create.
-			System.Diagnostics.Process.Start(info).StandardOutput.ReadToEnd();
+			using (var process = System.Diagnostics.Process.Start(info))
+				process.StandardOutput.ReadToEnd();
             
 			//Create Service Description
 			info.Arguments = "description " + QuoteArgument(serviceName) + " " + QuoteArgument(description);
 			// Setting the description needs the service to exist, so it runs after the create
 			// command.
-			System.Diagnostics.Process.Start(info).StandardOutput.ReadToEnd();
+			using (var process = System.Diagnostics.Process.Start(info))
+				process.StandardOutput.ReadToEnd();
 
 			// QuoteArgument's quotes are removed when SC.EXE parses its command line, so the
 			// stored path has none. This block writes ImagePath again with the path wrapped in
@@ -296,7 +298,8 @@ namespace RallaLin.Shared.ToolKits
 			{
 				// Rewrites only when the service's registry key exists, that is, when the create
 				// command produced it. The key path is the same one GetServiceStartMode reads.
-				if (Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\services\" + serviceName) != null)
+				using var serviceKey = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\services\" + serviceName);
+				if (serviceKey != null)
 				{
 					KitRegistry.SetRegistryValue(RegistryHive.LocalMachine, @"SYSTEM\CurrentControlSet\services\", serviceName, "ImagePath", $"\"{imagePath}\"", RegistryValueKind.ExpandString, RegistryView.Default);
 				}
@@ -323,7 +326,8 @@ namespace RallaLin.Shared.ToolKits
                 // is attempted even when the stop failed or the service is missing.
                 StopService(serviceName);
                 info.Arguments = $"Delete {QuoteArgument(serviceName)}";
-                System.Diagnostics.Process.Start(info).StandardOutput.ReadToEnd();
+                using (var process = System.Diagnostics.Process.Start(info))
+                    process.StandardOutput.ReadToEnd();
                 // True means SC.EXE ran, not that the service was removed. False comes only from
                 // an exception that escapes, such as SC.EXE failing to start.
                 return true;
@@ -401,7 +405,7 @@ namespace RallaLin.Shared.ToolKits
 				// Reads the registry directly rather than through ServiceController. A missing key
 				// makes regKey and value null, and the method returns Undefined.
 				var key = @"SYSTEM\CurrentControlSet\services\" + serviceName;
-                var regKey = Registry.LocalMachine.OpenSubKey(key);
+                using var regKey = Registry.LocalMachine.OpenSubKey(key);
                 var value = regKey?.GetValue("Start");
                 int retval;
                 if (value != null && int.TryParse(value.ToString(), out retval))
