@@ -60,10 +60,9 @@ namespace RallaLin.Shared.Objects
             }
             if (!ObservableItems.Contains(item)) {
                 ObservableItems.Add(item);
-            }
-
-            if (item is NotifyingObject no) {
-                no.PropertyChanged += ListCollection_PropertyChanged;
+                if (item is NotifyingObject no) {
+                    no.PropertyChanged += ListCollection_PropertyChanged;
+                }
             }
         }
 
