@@ -1,10 +1,10 @@
 /*
  * Copies resources embedded in an assembly to a file on disk or into a string, and finds the
  * assembly through a Type that lives in it. The two extract methods copy the resource stream byte
- * by byte into a newly created file. They turn any exception into a logged error and a null
- * result. The temp variant first builds its path in the temp directory and reuses an existing file
- * of that name. The two text readers differ on a missing resource: one logs it and returns null,
- * the other throws.
+ * by byte into a newly created file. They turn any exception into a null result, logged unless
+ * logError is false. The temp variant first builds its path in the temp directory and reuses an
+ * existing file of that name. The two text readers differ on a missing resource: one returns
+ * null, logged unless logError is false, the other throws.
  */
 using RallaLin.Shared.Enums;
 using RallaLin.Shared.Helpers;
@@ -35,7 +35,7 @@ namespace RallaLin.Shared.ToolKits
                 typeToLoadFrom.Assembly.GetManifestResourceNames();
                 // GetManifestResourceStream returns null when no resource has exactly this
                 // case-sensitive name. The Length read below then throws, and the catch turns that
-                // into a logged error and a null return.
+                // into a null return, logged unless logError is false.
                 var resourceStream = typeToLoadFrom.Assembly.GetManifestResourceStream(resourceName);
                 using (resourceStream)
                 {
@@ -57,7 +57,10 @@ namespace RallaLin.Shared.ToolKits
             {
                 // Every failure ends here, whether the resource is missing or the path cannot be
                 // written, so callers must check for null.
-                LoggingHelper.LogMessage(LogLevel.Error, "Error extracting resource" + $"\r\nResource: {resourceName}", ex);
+                if (logError)
+                {
+                    LoggingHelper.LogMessage(LogLevel.Error, "Error extracting resource" + $"\r\nResource: {resourceName}", ex);
+                }
                 return null;
             }
         }
@@ -73,12 +76,15 @@ namespace RallaLin.Shared.ToolKits
         public static string GetResourceTextFileFromAlternateAssembly(Type typeToLoadFrom, string filename, bool showError = true, bool logError = true)
         {
             string s;
-            // A null stream means no resource has this exact name; the method logs that and
-            // returns null instead of throwing.
+            // A null stream means no resource has this exact name; the method logs that unless
+            // logError is false, and returns null instead of throwing.
             var stream = typeToLoadFrom.Assembly.GetManifestResourceStream(filename);
             if (stream == null)
             {
-                LoggingHelper.LogMessage(LogLevel.Error, "Resource not Found" + $"\r\nResource: {filename}", null);
+                if (logError)
+                {
+                    LoggingHelper.LogMessage(LogLevel.Error, "Resource not Found" + $"\r\nResource: {filename}", null);
+                }
                 return null;
             }
 
@@ -163,7 +169,10 @@ namespace RallaLin.Shared.ToolKits
                 {
                     File.Delete(fullPath);
                 }
-                LoggingHelper.LogMessage(LogLevel.Error, "Error extracting resource" + $"\r\nResource: {resourceName}", ex);
+                if (logError)
+                {
+                    LoggingHelper.LogMessage(LogLevel.Error, "Error extracting resource" + $"\r\nResource: {resourceName}", ex);
+                }
                 return null;
             }
         }
