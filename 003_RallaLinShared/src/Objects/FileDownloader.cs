@@ -582,14 +582,16 @@ namespace RallaLin.Shared.Objects
         /// <summary>
         /// Creates the target file first, then requests the URL and copies the response in
         /// PackageSize chunks while honoring pause and stop. Once the file is open, every path
-        /// closes it and reports any exception through FileDownloadFailed. FileDownloadStopped is
-        /// raised on every path except an exception from the copy loop itself.
+        /// closes it and any response, and reports any exception through FileDownloadFailed.
+        /// FileDownloadStopped is raised on every path except an exception from the copy loop
+        /// itself.
         /// </summary>
         private void DownloadFile()
         {
             // FileMode.Create truncates an existing file of the same name, so a failed or stopped
             // run leaves an empty or partial file unless CleanUpFiles deletes it.
             FileStream fileStream = new FileStream(LocalDirectory + @"\" + FileName, FileMode.Create);
+            HttpWebResponse webResponse = null;
 
             try {
                 _mCurrentFileSize = 0;
@@ -601,14 +603,13 @@ namespace RallaLin.Shared.Objects
                 Stopwatch sw = new Stopwatch();
                 int swCounter = 0;
                 Exception exception = null;
-                HttpWebResponse webResponse = null;
                 // A failure to get the response is stored in exception instead of being thrown, so
                 // the started, failed and stopped events still fire in that order.
                 try {
                     HttpWebRequest httpWebRequest = (HttpWebRequest)WebRequest.Create(Url);
+                    httpWebRequest.Timeout = 5000;
                     webResponse = (HttpWebResponse)httpWebRequest.GetResponse();
 
-                    httpWebRequest.Timeout = 5000;
                     responseLength = webResponse.ContentLength;
                 }
                 catch (Exception ex) {
@@ -687,6 +688,7 @@ namespace RallaLin.Shared.Objects
             catch (Exception ex) {
                 // Errors while reading or writing land here, and FileDownloadStopped is not raised
                 // on this path.
+                webResponse?.Close();
                 fileStream.Close();
                 _bgwDownloader.ReportProgress((int)InvokeType.FileDownloadFailedRaiser, ex);
             }
