@@ -55,7 +55,7 @@ namespace RallaLin.ObjectListView.UserControls {
         /// With a null table no columns are built and no sizing runs, but the list is still reset,
         /// unbound and the selection event still fires.
         /// </summary>
-        public void LoadTable(System.Data.DataTable dataView, bool getDataTypeFromColumnName = false) {
+        public void LoadTable(System.Data.DataTable dataTable, bool getDataTypeFromColumnName = false) {
             OlvItems.BeginUpdate();
             // EndUpdate runs even when column generation throws on a header it cannot read, so
             // the list goes on redrawing.
@@ -63,15 +63,15 @@ namespace RallaLin.ObjectListView.UserControls {
                 // The reset comes before column generation so the new columns are added to a
                 // cleared control rather than after the previous table's columns.
                 OlvItems.Reset();
-                if (dataView != null) {
-                    GenerateColumns(dataView.Columns, getDataTypeFromColumnName);
+                if (dataTable != null) {
+                    GenerateColumns(dataTable.Columns, getDataTypeFromColumnName);
                 }
 
                 // The designer turns AutoGenerateColumns off, so the columns built above must
                 // exist before binding. Sizing runs afterwards so content widths are measured
                 // against the loaded rows.
-                OlvItems.DataSource = dataView;
-                if (dataView != null)
+                OlvItems.DataSource = dataTable;
+                if (dataTable != null)
                 {
                     AutosizeColumns();
                 }
@@ -292,28 +292,20 @@ namespace RallaLin.ObjectListView.UserControls {
                     return ((System.String)rowObject).ToString();
 
                 case "TimeSpan":
-                    System.TimeSpan ts = (System.TimeSpan)rowObject;
-
-                    return ts.ToString();
+                    return ((System.TimeSpan)rowObject).ToString();
 
                 case "DateTime":
                     // A length of 10 shows date and time; 4 or any other length shows the date
                     // only.
                     switch (columnLength) {
                         case 4:
-                            DateTime dt4 = (DateTime)rowObject;
-
-                            return dt4.ToString(IsoDateFormat);
+                            return ((DateTime)rowObject).ToString(IsoDateFormat);
 
                         case 10:
-                            DateTime dt10 = (DateTime)rowObject;
-
-                            return dt10.ToString(TimestampFormat);
+                            return ((DateTime)rowObject).ToString(TimestampFormat);
 
                         default:
-                            DateTime dt = (DateTime)rowObject;
-
-                            return dt.ToString(IsoDateFormat);
+                            return ((DateTime)rowObject).ToString(IsoDateFormat);
                     }
 
                 case "Decimal":
@@ -386,7 +378,7 @@ namespace RallaLin.ObjectListView.UserControls {
         /// <param name="text">Content of the text box.</param>
         public void TxbFilter_TextChanged(string text) {
             // The text box always uses substring matching, kind 0.
-            this.TimedFilter(this.OlvItems, text, (int)0);
+            this.TimedFilter(this.OlvItems, text, 0);
         }
 
         /// <summary>
