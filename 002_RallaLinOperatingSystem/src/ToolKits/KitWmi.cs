@@ -333,12 +333,12 @@ namespace RallaLin.OperatingSystem.ToolKits
             return tgtValue;
         }
         /// <summary>
-        /// Returns a one-letter status for the volume whose drive letter begins dl: N for no
-        /// encryption or unprotected, U for unlocked, L for locked. It returns NotFoundWmi on any
-        /// exception, and N/A when no volume matches or its protection status falls outside the
+        /// Returns a one-letter status for the volume whose drive letter begins driveLetter: N for
+        /// no encryption or unprotected, U for unlocked, L for locked. It returns NotFoundWmi on
+        /// any exception, and N/A when no volume matches or its protection status falls outside the
         /// handled cases.
         /// </summary>
-        public static string GetEncryption(string dl)
+        public static string GetEncryption(string driveLetter)
         {
             /* 
              * Reference Ids (e_proctstatus)
@@ -359,30 +359,30 @@ namespace RallaLin.OperatingSystem.ToolKits
                 // needs its own scope.
                 var scope = new ManagementScope(@"root\CIMV2\Security\MicrosoftVolumeEncryption");
 
-                // Only the first two characters of dl are used, so C:\ and C: both query
-                // DriveLetter='C:'. Backslashes and single quotes are escaped for the WQL string
-                // literal. A null dl, or one shorter than two characters, throws, and the catch
-                // returns NotFoundWmi.
-                using (var mS = new ManagementObjectSearcher(scope, new ObjectQuery("Select * from Win32_EncryptableVolume Where DriveLetter='" + dl.Substring(0, 2).Replace("\\", "\\\\").Replace("'", "\\'") + "'")))
+                // Only the first two characters of driveLetter are used, so C:\ and C: both
+                // query DriveLetter='C:'. Backslashes and single quotes are escaped for the WQL
+                // string literal. A null driveLetter, or one shorter than two characters, throws,
+                // and the catch returns NotFoundWmi.
+                using (var searcher = new ManagementObjectSearcher(scope, new ObjectQuery("Select * from Win32_EncryptableVolume Where DriveLetter='" + driveLetter.Substring(0, 2).Replace("\\", "\\\\").Replace("'", "\\'") + "'")))
                 {
-                    foreach (var m in mS.Get())
+                    foreach (var volume in searcher.Get())
                     {
                         // Protection status is fetched before the method is checked, although it
                         // is read only for an encrypting method.
-                        var oClass = ((ManagementObject)m).InvokeMethod("GetProtectionStatus", null, null);
-                        var em = (uint)((ManagementObject)m).InvokeMethod("GetEncryptionMethod", null, null)["EncryptionMethod"];
+                        var protectionResult = ((ManagementObject)volume).InvokeMethod("GetProtectionStatus", null, null);
+                        var encryptionMethod = (uint)((ManagementObject)volume).InvokeMethod("GetEncryptionMethod", null, null)["EncryptionMethod"];
 
-                        if (em == EncryptNone) return "N";
-                        if (em == EncryptMax) return "O";
+                        if (encryptionMethod == EncryptNone) return "N";
+                        if (encryptionMethod == EncryptMax) return "O";
                         // Every method from Aes128WithDiff upward (AES with or without diffuser,
                         // hardware, XTS-AES) reaches the protection-status switch. A status
                         // outside 0 to 2 falls through to the next matching volume and finally
                         // to N/A.
-                        if (em >= Aes128WithDiff)
+                        if (encryptionMethod >= Aes128WithDiff)
                         {
-                            var protectKey = (uint)oClass["ProtectionStatus"];
+                            var protectionStatus = (uint)protectionResult["ProtectionStatus"];
 
-                            switch (protectKey)
+                            switch (protectionStatus)
                             {
                                 case e_UNEN:
                                     return "N";
