@@ -264,32 +264,27 @@ namespace RallaLin.Shared.Helpers
         {
             // Snapshot.GetSnapshotExePath appends Snapshot.exe to this folder.
             var reg = KitRegistry.GetRegistryValue(RegistryHive.LocalMachine, DtxKey, "General", "ExePath", RegistryView.Registry32);
-            reg = reg.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar).Trim();
-            return reg;
+            return reg.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar).Trim();
         }
 
         public static string GetInstalledVersion()
         {
-            var val = KitRegistry.GetRegistryValue(RegistryHive.LocalMachine, DtxKey, "General", "Installed Version", RegistryView.Registry32);
-            return val;
+            return KitRegistry.GetRegistryValue(RegistryHive.LocalMachine, DtxKey, "General", "Installed Version", RegistryView.Registry32);
         }
 
         public static string GetEnterpriseInstallVersion()
         {
-            var val = KitRegistry.GetRegistryValue(RegistryHive.LocalMachine, DtxKey, "Install", "InstallVersion", RegistryView.Registry32);
-            return val;
+            return KitRegistry.GetRegistryValue(RegistryHive.LocalMachine, DtxKey, "Install", "InstallVersion", RegistryView.Registry32);
         }
 
         public static string GetInstallType()
         {
-            var val = KitRegistry.GetRegistryValue(RegistryHive.LocalMachine, DtxKey, "General", "Install Type", RegistryView.Registry32);
-            return val;
+            return KitRegistry.GetRegistryValue(RegistryHive.LocalMachine, DtxKey, "General", "Install Type", RegistryView.Registry32);
         }
 
         public static string GetEnterpriseInstallType()
         {
-            var val = KitRegistry.GetRegistryValue(RegistryHive.LocalMachine, DtxKey, "InstallManager", "InstallType", RegistryView.Registry32);
-            return val;
+            return KitRegistry.GetRegistryValue(RegistryHive.LocalMachine, DtxKey, "InstallManager", "InstallType", RegistryView.Registry32);
         }
 
         /// <summary>
@@ -320,8 +315,7 @@ namespace RallaLin.Shared.Helpers
 
         public static string GetServerName()
         {
-            var val = KitRegistry.GetRegistryValue(RegistryHive.LocalMachine, DtxKey, "General", "ServerMachineName", RegistryView.Registry32);
-            return val;
+            return KitRegistry.GetRegistryValue(RegistryHive.LocalMachine, DtxKey, "General", "ServerMachineName", RegistryView.Registry32);
         }
 
         public static bool SetLastTaskRunDate(DateTime value)
