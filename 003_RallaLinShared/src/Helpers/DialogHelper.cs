@@ -47,7 +47,7 @@ namespace RallaLin.Shared.Helpers
 			{
 				// Existence checks are off so a new file name can be chosen; ValidateNames still
 				// rejects names with invalid characters.
-				System.Windows.Forms.SaveFileDialog openFile = new System.Windows.Forms.SaveFileDialog
+				System.Windows.Forms.SaveFileDialog saveFile = new System.Windows.Forms.SaveFileDialog
 				{
 					InitialDirectory = startingPath,
 					DefaultExt = defaultExtension,
@@ -58,7 +58,7 @@ namespace RallaLin.Shared.Helpers
 					ValidateNames = true
 				};
 
-				return openFile.ShowDialog() == System.Windows.Forms.DialogResult.OK ? openFile.FileName : null;
+				return saveFile.ShowDialog() == System.Windows.Forms.DialogResult.OK ? saveFile.FileName : null;
 			}
 			catch (Exception ex)
 			{
