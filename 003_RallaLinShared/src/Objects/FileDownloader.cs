@@ -58,7 +58,7 @@ namespace RallaLin.Shared.Objects
         private long _mTotalSize;
 
         /// <summary>
-        /// A single worker reused for every Start. Its handlers are wired once in Initizalize.
+        /// A single worker reused for every Start. Its handlers are wired once in Initialize.
         /// </summary>
         private readonly BackgroundWorker _bgwDownloader = new BackgroundWorker();
         #endregion Members
@@ -119,27 +119,27 @@ namespace RallaLin.Shared.Objects
         #region Construction
         public FileDownloader()
         {
-            Initizalize(false);
+            Initialize(false);
         }
 
         public FileDownloader(bool supportsProgress)
         {
-            Initizalize(supportsProgress);
+            Initialize(supportsProgress);
         }
 
-        public FileDownloader(string url, string fileNam, string folderPathDownloads, bool supportsProgress)
+        public FileDownloader(string url, string fileName, string folderPathDownloads, bool supportsProgress)
         {
-            Initizalize(supportsProgress);
+            Initialize(supportsProgress);
             Url = url;
             LocalDirectory = folderPathDownloads;
-            FileName = fileNam;
+            FileName = fileName;
         }
 
         /// <summary>
         /// Shared by all constructors. It wires the worker handlers once per instance and sets the
         /// defaults: 4096 bytes per read, and a speed sample every 20 reads.
         /// </summary>
-        private void Initizalize(bool supportsProgress)
+        private void Initialize(bool supportsProgress)
         {
             // ReportProgress throws unless this is set, and every event from the worker goes
             // through it.
@@ -374,7 +374,7 @@ namespace RallaLin.Shared.Objects
         public double TotalPercentage(int decimals)
         {
             if (SupportsProgress) {
-                return System.Math.Round((((double)TotalProgress) / ((double)TotalSize) * 100) , decimals);
+                return System.Math.Round((double)TotalProgress / TotalSize * 100, decimals);
             }
             throw new InvalidOperationException("This FileDownloader that it doesn't support progress. Modify SupportsProgress to state that it does support progress.");
         }
@@ -390,7 +390,7 @@ namespace RallaLin.Shared.Objects
         /// </summary>
         public double CurrentFilePercentage(int decimals)
         {
-            return System.Math.Round((((double)CurrentFileProgress) / ((double)CurrentFileSize) * 100), decimals);
+            return System.Math.Round((double)CurrentFileProgress / CurrentFileSize * 100, decimals);
         }
 
         public int DownloadSpeed
