@@ -79,7 +79,7 @@ namespace RallaLin.Tests
                 Assert.Equal(ServiceStartModeEx.DelayedAutomatic, KitServices.GetServiceStartMode(Name));
                 KitServices.DeleteService(Name);
 
-                KitServices.CreateService(Name, "/bin/true", Name, "x", "auto", useQuotesOnPAth: false);
+                KitServices.CreateService(Name, "/bin/true", Name, "x", "auto", useQuotesOnPath: false);
                 Assert.Equal(ServiceStartModeEx.Automatic, KitServices.GetServiceStartMode(Name));
                 Assert.Equal("/bin/true", TestRegistry.GetMachine(@"SYSTEM\CurrentControlSet\Services\" + Name, "ImagePath"));
                 KitServices.DeleteService(Name);

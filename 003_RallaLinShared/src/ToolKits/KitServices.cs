@@ -188,22 +188,22 @@ namespace RallaLin.Shared.ToolKits
 		public static ServiceStatus RestartService(string serviceName)
 		{
 			// Uses the default overloads, so failures are logged and the error text is dropped.
-			var result = StopService(serviceName);
+			var stopResult = StopService(serviceName);
 			// An already stopped service (ServiceNotRunning) still counts as stopped. Any other
 			// result, such as ServiceNotFound or ErrorStopping, is returned unchanged and no start
 			// is attempted.
-			if (result == ServiceStatus.ServiceNotRunning || result == ServiceStatus.ServiceStopped)
+			if (stopResult == ServiceStatus.ServiceNotRunning || stopResult == ServiceStatus.ServiceStopped)
 			{
-				var result2 = StartService(serviceName);
+				var startResult = StartService(serviceName);
 				// ServiceNotStopped means the service was already Running when StartService
 				// checked, so it is folded into ServiceStarted.
-				if (result2 == ServiceStatus.ServiceNotStopped || result2 == ServiceStatus.ServiceStarted)
+				if (startResult == ServiceStatus.ServiceNotStopped || startResult == ServiceStatus.ServiceStarted)
 				{
 					return ServiceStatus.ServiceStarted;
 				}
-				return result2;
+				return startResult;
 			}
-			return result;
+			return stopResult;
 		}
         
 		/// <summary>
@@ -264,8 +264,8 @@ namespace RallaLin.Shared.ToolKits
 		/// <param name="dependOnService"></param>
 		/// <param name="serviceType"></param>
 		/// <param name="errorControl"></param>
-		/// <param name="useQuotesOnPAth"></param>
-		public static void CreateService(string serviceName, string imagePath, string displayName, string description, string startupType = "auto", string dependOnService = null, string serviceType = "own", string errorControl = "normal", bool useQuotesOnPAth = true)
+		/// <param name="useQuotesOnPath"></param>
+		public static void CreateService(string serviceName, string imagePath, string displayName, string description, string startupType = "auto", string dependOnService = null, string serviceType = "own", string errorControl = "normal", bool useQuotesOnPath = true)
 		{
 			// SC.EXE runs without a window and with its output redirected. Reading that output to
 			// the end below makes each command finish before the next one starts.
@@ -294,7 +294,7 @@ namespace RallaLin.Shared.ToolKits
 			// QuoteArgument's quotes are removed when SC.EXE parses its command line, so the
 			// stored path has none. This block writes ImagePath again with the path wrapped in
 			// literal quotes, for example C:\Tools\app.exe becomes "C:\Tools\app.exe".
-			if (useQuotesOnPAth)
+			if (useQuotesOnPath)
 			{
 				// Rewrites only when the service's registry key exists, that is, when the create
 				// command produced it. The key path is the same one GetServiceStartMode reads.
