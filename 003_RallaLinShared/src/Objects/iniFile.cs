@@ -174,9 +174,9 @@ namespace RallaLin.Shared.Objects
             int buffersize = 500;
             for (; ; ) {
                 byte[] buffer = new byte[buffersize];
-                int temp = GetPrivateProfileString(0, "", "", buffer, buffersize, Path);
-                if (temp < buffersize - 2) {
-                    return Encoding.ASCII.GetString(buffer, 0, temp - (temp > 0 ? 1 : 0)).Split('\0');
+                int count = GetPrivateProfileString(0, "", "", buffer, buffersize, Path);
+                if (count < buffersize - 2) {
+                    return Encoding.ASCII.GetString(buffer, 0, count - (count > 0 ? 1 : 0)).Split('\0');
                 }
                 buffersize *= 2;
             }
